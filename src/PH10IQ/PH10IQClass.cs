@@ -1379,7 +1379,7 @@ namespace PH10IQ
                 //Compute rotation of O4 vector around gravity vector
                 Vector3D O4vector = (tempA.Q * tempB.Q).RotateVector3D(O4Q0_Ref);
 
-                Vector3D SphereCentre = tempB.V + tempB.Q.RotateVector3D(HeadGeo.QCMMtoRH.RotateVector3D(HeadGeo.HO4ref) + tempA.V + tempA.Q.RotateVector3D(O4Q0_Ref));
+                Vector3D SphereCentre = tempA.V + tempA.Q.RotateVector3D(HeadGeo.QCMMtoRH.RotateVector3D(HeadGeo.HO4ref) + tempB.V + tempB.Q.RotateVector3D(O4Q0_Ref));
 
                 Vector3D TipVector;
                 //Compute position of tip in R5 referential
@@ -1789,7 +1789,7 @@ namespace PH10IQ
 
                     // Compute reference sphere position
 
-                    Vector3D SphereCentre = tempB.V + tempB.Q.RotateVector3D(HeadGeometry.QCMMtoRH.RotateVector3D(HeadGeometry.HO4ref) + tempA.V + tempA.Q.RotateVector3D(O4Q0_Ref));
+                    Vector3D SphereCentre = tempA.V + tempA.Q.RotateVector3D(HeadGeometry.QCMMtoRH.RotateVector3D(HeadGeometry.HO4ref) + tempB.V + tempB.Q.RotateVector3D(O4Q0_Ref));
                     // In the horizontal case the measured tip is taken as reversed from the head
                     // centre, the same sign as the spindle case elsewhere. The bending vector is
                     // measured minus ideal, in the head frame, and it is not rotated by phi.
@@ -2075,7 +2075,7 @@ namespace PH10IQ
             Vector3D vector2 = HeadGeometry.B;
 
             //first check if we have avalid file read, throw exception otherwise
-            if (vector2 == new Vector3D(0, 0, 0))
+            if (vector2.Equals(new Vector3D(0, 0, 0)))
                 throw new Exception(Resource1.HeadGeo);
 
             double dot = vector1 | vector2;
