@@ -83,7 +83,7 @@ namespace BraveNia
             double cPsi = Math.Cos(PsiInRad), cTheta = Math.Cos(ThetaInRad), cPhi = Math.Cos(PhiInRad);
 
             mRow[0] = new Vector3D(cPsi * cPhi - cTheta * sPsi * sPhi, sPsi * cPhi + cTheta * cPsi * sPhi, sTheta * sPhi);
-            mRow[1] = new Vector3D(cPsi * sPhi - cTheta * sPsi * cPhi, -sPsi * sPhi + cTheta * cPsi * cPhi, sTheta * cPhi);
+            mRow[1] = new Vector3D(-cPsi * sPhi - cTheta * sPsi * cPhi, -sPsi * sPhi + cTheta * cPsi * cPhi, sTheta * cPhi);
             mRow[2] = new Vector3D(sTheta * sPsi, -sTheta * cPsi, cTheta);
         }
         /// <summary>

@@ -1448,9 +1448,14 @@ namespace PH10IQ
 
             if (HeadOnBed)
             {
+                // The map is kept ascending, but on the bed it is walked from the largest angle
+                // down, so both lists are read reversed here.
+                List<PH10IQ_ProbeMapValue> BedMap = new List<PH10IQ_ProbeMapValue>(ProbeMap);
+                BedMap.Reverse();
+                alphalist.Reverse();
                 Vector3D Zaxis = HeadGeo.QCMMtoRH.RotateVector3D(GravityVector ^ ProbeGeo.Nmax);
                 Zaxis.Normalize();
-                // When alp is at or below pi/2 and not above the largest map angle, it is mirrored
+                // When alp is at or below pi/2 and not above the smallest map angle, it is mirrored
                 // about pi/2. For example, 1.2 becomes about 1.94.
                 if (alp <= System.Math.PI / 2 & alp <= alphalist[alphalist.Count - 1])
                     alp = System.Math.PI / 2 + (System.Math.PI / 2 - alp);
@@ -1459,8 +1464,8 @@ namespace PH10IQ
                 {
                     double First = alphalist[0];
                     double Second = alphalist[1];
-                    Vector3D First_Vector = (new Quaternion(alp - First, Zaxis)).RotateVector3D(ProbeMap[0].BendingVector);
-                    Vector3D Second_Vector = (new Quaternion(alp - Second, Zaxis)).RotateVector3D(ProbeMap[1].BendingVector);
+                    Vector3D First_Vector = (new Quaternion(alp - First, Zaxis)).RotateVector3D(BedMap[0].BendingVector);
+                    Vector3D Second_Vector = (new Quaternion(alp - Second, Zaxis)).RotateVector3D(BedMap[1].BendingVector);
                     // Two equal neighbouring angles would divide by zero, so the first vector is
                     // used as it is.
                     if (First == Second)
@@ -1472,7 +1477,7 @@ namespace PH10IQ
                 {
                     if (alp <= alphalist[alphalist.Count - 1]) //If alp smaller than last point - no need to extrapolate
                     {
-                        Vector3D ll = ProbeMap[alphalist.Count - 1].BendingVector;
+                        Vector3D ll = BedMap[alphalist.Count - 1].BendingVector;
                         vector_to_return = ll;
                     }
                     else // Otherwise extrapolation	
@@ -1485,8 +1490,8 @@ namespace PH10IQ
                         {
                             if (alp < First & alp >= Second)
                             {
-                                Vector3D First_Vector = (new Quaternion(alp - First, Zaxis)).RotateVector3D(ProbeMap[i].BendingVector);
-                                Vector3D Second_Vector = (new Quaternion(alp - Second, Zaxis)).RotateVector3D(ProbeMap[i + 1].BendingVector);
+                                Vector3D First_Vector = (new Quaternion(alp - First, Zaxis)).RotateVector3D(BedMap[i].BendingVector);
+                                Vector3D Second_Vector = (new Quaternion(alp - Second, Zaxis)).RotateVector3D(BedMap[i + 1].BendingVector);
                                 if (First == Second)
                                 {
                                     vector_to_return = First_Vector;
@@ -1749,7 +1754,7 @@ namespace PH10IQ
                                         MeanTip = MeanTip + LayerPts[i + ifound].Tip;
                                         ifound++;
 
-                                        if (i + ifound < LayerPts.Count - 1)
+                                        if (i + ifound < LayerPts.Count)
                                             continue;
                                         else
                                             break;

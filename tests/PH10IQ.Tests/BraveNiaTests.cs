@@ -67,8 +67,14 @@ namespace PH10IQTests
             Matrix3D Singular = new Matrix3D(new Vector3D(1, 2, 3), new Vector3D(2, 4, 6), new Vector3D(0, 1, 1));
             Assert.Throws<Geometry3DException>(() => Singular.Inverse());
 
+            Matrix3D Euler = new Matrix3D(0.8, -2.1, 1.3);
+            Matrix3D Orthogonal = Euler * Euler.Transposee();
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    Assert.Equal(i == j ? 1.0 : 0.0, Orthogonal[i, j], 12);
+
             double Theta = 0, Psi = 0, Phi = 0;
-            new Matrix3D(0.8, -2.1, 1.3).EulerAngles(ref Theta, ref Psi, ref Phi);
+            Euler.EulerAngles(ref Theta, ref Psi, ref Phi);
             Assert.Equal(0.8, Theta, 12);
             Assert.Equal(-2.1, Psi, 12);
             Assert.Equal(1.3, Phi, 12);

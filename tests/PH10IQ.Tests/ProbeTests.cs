@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.IO;
+using BraveNia;
 using PH10IQ;
 using PH10IQIniFile;
 using Stubs;
@@ -73,6 +75,37 @@ namespace PH10IQTests
             Probe.setQH(Head.HeadCentre.X, Head.HeadCentre.Y, Head.HeadCentre.Z);
             foreach (double A in new double[] { 15, 45, 90 })
                 Rig.AssertQTip(Probe, Head.TipOffset(A, 45), A, 45);
+        }
+
+        [Fact]
+        public void BendingOnTheBedIsInterpolatedAsOnTheSpindle()
+        {
+            string folder = Rig.NewFolder();
+            SimulatedHead Head = Rig.NewHead();
+            PH10IQClass Probe = Rig.Mapped(Head, folder);
+            ComputeVerticalProbe(Probe, Head, folder);
+            // Bending that changes along the map, so that it matters which entries are blended
+            IniFile File = new IniFile(Path.Combine(folder, "probe.ini"));
+            for (int i = 1; i <= 4; i++)
+            {
+                string Alpha = File.IniReadValue("Probe map", "Map position " + i).Split(';')[0];
+                File.IniWriteValue("Probe map", "Map position " + i, Alpha + ";" + (0.1 * i).ToString(CultureInfo.InvariantCulture) + ";" + (-0.05 * i * i).ToString(CultureInfo.InvariantCulture) + ";0.02");
+            }
+            Probe.LoadPrbFile(Path.Combine(folder, "probe.ini"));
+
+            // On the bed GetQTip only adds the head centre, so the difference is the same at any
+            // angle inside the map.
+            Vector3D[] Difference = new Vector3D[2];
+            double[] As = { 45, 75 };
+            for (int k = 0; k < 2; k++)
+            {
+                Probe.HeadOnBed = false;
+                Probe.GetQTip(As[k], 0, out double x, out double y, out double z);
+                Probe.HeadOnBed = true;
+                Probe.GetQTip(As[k], 0, out double xBed, out double yBed, out double zBed);
+                Difference[k] = new Vector3D(xBed - x, yBed - y, zBed - z);
+            }
+            Rig.AssertClose(Difference[0], Difference[1].X, Difference[1].Y, Difference[1].Z);
         }
 
         [Fact]
