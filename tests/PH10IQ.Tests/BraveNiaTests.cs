@@ -18,6 +18,13 @@ namespace PH10IQTests
             Assert.True((Expected - Actual).Magnitude() < 1e-12, Expected + " != " + Actual);
         }
 
+        private static void AssertIdentity(Matrix3D M)
+        {
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    Assert.Equal(i == j ? 1.0 : 0.0, M[i, j], 12);
+        }
+
         [Fact]
         public void QuarterTurnAboutZTurnsXIntoY()
         {
@@ -59,19 +66,13 @@ namespace PH10IQTests
         public void MatrixInverseAndEulerAngles()
         {
             Matrix3D M = new Matrix3D(new Vector3D(0, 2, 1), new Vector3D(1, 0, 3), new Vector3D(4, 1, 0));
-            Matrix3D I = M.Inverse() * M;
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++)
-                    Assert.Equal(i == j ? 1.0 : 0.0, I[i, j], 12);
+            AssertIdentity(M.Inverse() * M);
 
             Matrix3D Singular = new Matrix3D(new Vector3D(1, 2, 3), new Vector3D(2, 4, 6), new Vector3D(0, 1, 1));
             Assert.Throws<Geometry3DException>(() => Singular.Inverse());
 
             Matrix3D Euler = new Matrix3D(0.8, -2.1, 1.3);
-            Matrix3D Orthogonal = Euler * Euler.Transposee();
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++)
-                    Assert.Equal(i == j ? 1.0 : 0.0, Orthogonal[i, j], 12);
+            AssertIdentity(Euler * Euler.Transposee());
 
             double Theta = 0, Psi = 0, Phi = 0;
             Euler.EulerAngles(ref Theta, ref Psi, ref Phi);
