@@ -62,7 +62,7 @@ namespace PH10IQ
         private Vector3D O4Q0_Ref = new Vector3D(); //Vector from O4 to sphere centre computed from reference point and reference tip
         private Vector3D SphereOffset = new Vector3D(0, 0, 0); //Vector between the head centre and the sphere centre
         private PH10IQTip ReferenceTip = new PH10IQTip(); //Reference tip
-        private bool mCheckingMap; //Variable to know whether the head is on the bed or not
+        private bool mHeadOnBed; //Variable to know whether the head is on the bed or not
         private bool IsHorizontal; // Variable to know if the system is being used for horizontal moves or not
         private List<List<PH10IQ_HorizontalProbeMapValue>> AllMaps = new List<List<PH10IQ_HorizontalProbeMapValue>>(); //List of all horizontal maps
         /// <summary>
@@ -873,12 +873,12 @@ namespace PH10IQ
                                 CircleBTips.Add(tip);
                         }
                         //Compute centre of the two circles
-                        CircleLocalisation Aligament = new CircleLocalisation(CircleATips);
-                        Aligament.Compute();
-                        CircleLocalisation Bligament = new CircleLocalisation(CircleBTips);
-                        Bligament.Compute();
+                        CircleLocalisation CircleA = new CircleLocalisation(CircleATips);
+                        CircleA.Compute();
+                        CircleLocalisation CircleB = new CircleLocalisation(CircleBTips);
+                        CircleB.Compute();
                         //Find head geometry
-                        HeadGeo = new PH10IQHeadGeometry(Bligament, Aligament);
+                        HeadGeo = new PH10IQHeadGeometry(CircleB, CircleA);
                         //if the head is on the spindle
                         if (!HeadOnBed)
                             HeadGeo.HO4ref *= -1;
@@ -1124,8 +1124,8 @@ namespace PH10IQ
         //=========================================================================================
         public bool HeadOnBed //Boolean to know if the head is on the bed or not, used for Z height
         {
-            get { return mCheckingMap; }
-            set { mCheckingMap = value; }
+            get { return mHeadOnBed; }
+            set { mHeadOnBed = value; }
         }
 
         public void SetMapCheckReferenceTip(double A, double B, double x, double y, double z)
@@ -1334,13 +1334,11 @@ namespace PH10IQ
                         // Nmax. It is the projection of that tip's sphere vector onto the plane
                         // normal to gravity, in machine axes.
                         PH10IQTip NmaxTip = PrbBendingTips[PrbBendingTips.Count - 1];
-                        // tempB holds the entry matched on A and tempA the one matched on B. The
-                        // product tempA.Q * tempB.Q therefore applies the A rotation first, the
-                        // same order as RCs_B.Q * RCs_A.Q in GetQTip.
-                        PH10IQ_HeadMapValue tempB = HeadMap.Find(e => e.AAngle == NmaxTip.AAngle);
-                        PH10IQ_HeadMapValue tempA = HeadMap.Find(e => e.BAngle == NmaxTip.BAngle);
+                        // RCs_B.Q * RCs_A.Q applies the A rotation first, the same order as GetQTip.
+                        PH10IQ_HeadMapValue RCs_A = HeadMap.Find(e => e.AAngle == NmaxTip.AAngle);
+                        PH10IQ_HeadMapValue RCs_B = HeadMap.Find(e => e.BAngle == NmaxTip.BAngle);
 
-                        Vector3D O4vector = (tempA.Q * tempB.Q).RotateVector3D(O4Q0_Ref);
+                        Vector3D O4vector = (RCs_B.Q * RCs_A.Q).RotateVector3D(O4Q0_Ref);
                         O4vector = HeadGeo.QCMMtoRH.Conjugate().RotateVector3D(O4vector);
 
                         Vector3D Nmax = O4vector - (O4vector | GravityVector) * GravityVector;
@@ -1368,22 +1366,22 @@ namespace PH10IQ
         private void ComputePrbMap()
         {
             ProbeMap.Clear();
-            int x = 0;
+            int i = 0;
             // SetReferenceTip clears the list and adds the reference tip first, so index 0 is the
             // reference position.
             foreach (var Tip in PrbBendingTips)
             {
-                PH10IQ_HeadMapValue tempB = HeadMap.Find(e => e.AAngle == Tip.AAngle);
-                PH10IQ_HeadMapValue tempA = HeadMap.Find(e => e.BAngle == Tip.BAngle);
+                PH10IQ_HeadMapValue RCs_A = HeadMap.Find(e => e.AAngle == Tip.AAngle);
+                PH10IQ_HeadMapValue RCs_B = HeadMap.Find(e => e.BAngle == Tip.BAngle);
 
                 //Compute rotation of O4 vector around gravity vector
-                Vector3D O4vector = (tempA.Q * tempB.Q).RotateVector3D(O4Q0_Ref);
+                Vector3D O4vector = (RCs_B.Q * RCs_A.Q).RotateVector3D(O4Q0_Ref);
 
-                Vector3D SphereCentre = tempA.V + tempA.Q.RotateVector3D(HeadGeo.QCMMtoRH.RotateVector3D(HeadGeo.HO4ref) + tempB.V + tempB.Q.RotateVector3D(O4Q0_Ref));
+                Vector3D SphereCentre = RCs_B.V + RCs_B.Q.RotateVector3D(HeadGeo.QCMMtoRH.RotateVector3D(HeadGeo.HO4ref) + RCs_A.V + RCs_A.Q.RotateVector3D(O4Q0_Ref));
 
                 Vector3D TipVector;
                 //Compute position of tip in R5 referential
-                if (!mCheckingMap)
+                if (!mHeadOnBed)
                     TipVector = (HeadGeo.QCMMtoRH).RotateVector3D(HeadGeo.H + SphereOffset - Tip.Tip);
                 else
                     TipVector = (HeadGeo.QCMMtoRH).RotateVector3D(Tip.Tip - (HeadGeo.H + SphereOffset));
@@ -1411,11 +1409,11 @@ namespace PH10IQ
                 // and GetMapCheckTip rotate the interpolated vector back by -phi for the current
                 // pose.
                 Vector3D BendingVector = (new Quaternion(phi, HeadGeo.QCMMtoRH.RotateVector3D(GravityVector))).RotateVector3D(IdealTipVector);
-                if (x == 0)
+                if (i == 0)
                     BendingVector = new Vector3D();
 
                 ProbeMap.Add(new PH10IQ_ProbeMapValue(beta, BendingVector));
-                x++;
+                i++;
             }
             // The map is sorted by beta, ascending. GetBendingVector relies on that order when it
             // brackets an angle.
@@ -1789,12 +1787,12 @@ namespace PH10IQ
                         throw new Exception(Resource1.NotEnoughHorizBendingTips);
 
 
-                    PH10IQ_HeadMapValue tempB = HeadMap.Find(e => e.AAngle == Tip.AAngle);
-                    PH10IQ_HeadMapValue tempA = HeadMap.Find(e => e.BAngle == Tip.BAngle);
+                    PH10IQ_HeadMapValue RCs_A = HeadMap.Find(e => e.AAngle == Tip.AAngle);
+                    PH10IQ_HeadMapValue RCs_B = HeadMap.Find(e => e.BAngle == Tip.BAngle);
 
                     // Compute reference sphere position
 
-                    Vector3D SphereCentre = tempA.V + tempA.Q.RotateVector3D(HeadGeometry.QCMMtoRH.RotateVector3D(HeadGeometry.HO4ref) + tempB.V + tempB.Q.RotateVector3D(O4Q0_Ref));
+                    Vector3D SphereCentre = RCs_B.V + RCs_B.Q.RotateVector3D(HeadGeometry.QCMMtoRH.RotateVector3D(HeadGeometry.HO4ref) + RCs_A.V + RCs_A.Q.RotateVector3D(O4Q0_Ref));
                     // In the horizontal case the measured tip is taken as reversed from the head
                     // centre, the same sign as the spindle case elsewhere. The bending vector is
                     // measured minus ideal, in the head frame, and it is not rotated by phi.
@@ -1856,16 +1854,16 @@ namespace PH10IQ
             string number_of_maps = ProbeFile.IniReadValue("Horizontal Probe Map", "Number of Maps");
             if (number_of_maps != "")
             {
-                string[] number_of_positions_extracted = number_of_maps.Split(new Char[] { ';' });
+                string[] number_of_maps_extracted = number_of_maps.Split(new Char[] { ';' });
 
                 int count = 0;
-                int.TryParse(number_of_positions_extracted[0], NumberStyles.Any, CultureFormat, out count);
+                int.TryParse(number_of_maps_extracted[0], NumberStyles.Any, CultureFormat, out count);
                 for (int i = 0; i < count; i++)
                 {
                     string stringwithnumber = ProbeFile.IniReadValue("Horizontal Probe Map " + (i + 1).ToString(CultureFormat), "Number of Map Values");
-                    string[] valuesGranted = stringwithnumber.Split(new Char[] { ';' });
+                    string[] number_of_values_extracted = stringwithnumber.Split(new Char[] { ';' });
                     // Unlike the top-level count, a missing or malformed value count throws here.
-                    int NumberOfMapValues = int.Parse(valuesGranted[0], CultureFormat);
+                    int NumberOfMapValues = int.Parse(number_of_values_extracted[0], CultureFormat);
                     List<PH10IQ_HorizontalProbeMapValue> Map = new List<PH10IQ_HorizontalProbeMapValue>();
                     for (int j = 0; j < NumberOfMapValues; j++)
                     {
