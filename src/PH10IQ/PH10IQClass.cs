@@ -205,7 +205,7 @@ namespace PH10IQ
                             //Angle between O4 vector and Nmax
                             double cosphi = Math.Min(1d, (O4horizontal | Nmax));
                             double sinphi = (O4horizontal ^ Nmax) | HeadGeo.QCMMtoRH.RotateVector3D(GravityVector);
-                            double phi = 1 * Math.Sign(sinphi) * Math.Acos(cosphi);
+                            double phi = Math.Sign(sinphi) * Math.Acos(cosphi);
 
                             Bending = GetBendingVector(beta);
                             Bending = (new Quaternion(-phi, HeadGeo.QCMMtoRH.RotateVector3D(GravityVector))).RotateVector3D(Bending);
@@ -567,8 +567,7 @@ namespace PH10IQ
                     double.TryParse(Normal[1], NumberStyles.Any, CultureFormat, out y);
                     double.TryParse(Normal[2], NumberStyles.Any, CultureFormat, out z);
                 }
-                Vector3D vecotred_Normal = new Vector3D(x, y, z);
-                ProbeGeo.Nmax = vecotred_Normal;
+                ProbeGeo.Nmax = new Vector3D(x, y, z);
             }
         }
 
@@ -1182,7 +1181,7 @@ namespace PH10IQ
 
             double cosphi = Math.Min(1d, (O4horizontal | Nmax));
             double sinphi = (O4horizontal ^ Nmax) | HeadGeo.QCMMtoRH.RotateVector3D(GravityVector);
-            double phi = 1 * Math.Sign(sinphi) * Math.Acos(cosphi);
+            double phi = Math.Sign(sinphi) * Math.Acos(cosphi);
 
             Vector3D Bending = GetBendingVector(beta);
             Bending = (new Quaternion(-phi, HeadGeo.QCMMtoRH.RotateVector3D(GravityVector))).RotateVector3D(Bending);
@@ -1401,7 +1400,7 @@ namespace PH10IQ
                 // The sign of the cross product along gravity tells which way the sphere vector
                 // lies from Nmax. phi is therefore a signed angle in (-pi, pi].
                 double sinphi = (O4horizontal ^ Nmax) | HeadGeo.QCMMtoRH.RotateVector3D(GravityVector);
-                double phi = 1 * Math.Sign(sinphi) * Math.Acos(cosphi);
+                double phi = Math.Sign(sinphi) * Math.Acos(cosphi);
 
                 Vector3D IdealTipVector = TipVector - SphereCentre;
 
@@ -1475,8 +1474,7 @@ namespace PH10IQ
                 {
                     if (alp <= alphalist[alphalist.Count - 1]) //If alp smaller than last point - no need to extrapolate
                     {
-                        Vector3D ll = BedMap[alphalist.Count - 1].BendingVector;
-                        vector_to_return = ll;
+                        vector_to_return = BedMap[alphalist.Count - 1].BendingVector;
                     }
                     else // Otherwise extrapolation	
                     {
@@ -1594,17 +1592,13 @@ namespace PH10IQ
         //=========================================================================================
         private void SortMapPts()
         {
-            AllPts = new List<List<PH10IQTip>>();
-
-            List<PH10IQTip> Pts = PrbBendingTips;
             List<List<PH10IQTip>> LayersUnsortedByB = new List<List<PH10IQTip>>();
             // The horizontal layers are the A positions 0, 7.5, ..., 105, which are 15 values.
             // Tips at any other A are left out of every layer. The layers are built in rising A,
             // which GetHorizBendingVector needs.
             for (int i = 0; i < 15; i++)
             {
-                List<PH10IQTip> TempTips = new List<PH10IQTip>();
-                TempTips = Pts.FindAll(p => p.AAngle == i * 7.5);
+                List<PH10IQTip> TempTips = PrbBendingTips.FindAll(p => p.AAngle == i * 7.5);
                 if (TempTips.Count > 0)
                     LayersUnsortedByB.Add(TempTips);
             }
@@ -1612,11 +1606,10 @@ namespace PH10IQ
             List<List<PH10IQTip>> LayersSortedByB = new List<List<PH10IQTip>>();
             foreach (List<PH10IQTip> lines in LayersUnsortedByB)
             {
-                List<PH10IQTip> temp = lines;
                 // Within a layer the tips are sorted by B, so repeated B values sit next to each
                 // other for averaging. The sort works in place on the lists returned by FindAll.
-                temp.Sort((Tip1, Tip2) => Tip1.BAngle.CompareTo(Tip2.BAngle));
-                LayersSortedByB.Add(temp);
+                lines.Sort((Tip1, Tip2) => Tip1.BAngle.CompareTo(Tip2.BAngle));
+                LayersSortedByB.Add(lines);
             }
             AllPts = LayersSortedByB;
         }
@@ -1806,9 +1799,6 @@ namespace PH10IQ
             //Flip maps around A axis
             foreach (List<PH10IQ_HorizontalProbeMapValue> Map in MapsBeforeFold)
             {
-                List<PH10IQ_HorizontalProbeMapValue> temp = new List<PH10IQ_HorizontalProbeMapValue>();
-                temp = Map;
-
                 // The last entry's B is reduced by 360 and it is placed at the front, and the
                 // first entry's B is increased by 360 and placed at the end. For example, B from
                 // -150 to 150 gains -210 in front and 210 at the end, so a B near +/-180 still
@@ -1819,9 +1809,9 @@ namespace PH10IQ
                 first.BAngle -= 360;
                 last.BAngle += 360;
 
-                temp.Add(last);
-                temp.Insert(0, first);
-                this.AllMaps.Add(temp);
+                Map.Add(last);
+                Map.Insert(0, first);
+                this.AllMaps.Add(Map);
             }
             UpdateHorizontalProbeMap();
             SaveDiscardedPoints();
