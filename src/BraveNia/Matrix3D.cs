@@ -123,8 +123,6 @@ namespace BraveNia
             Vector3D X, Y, Z;
             Matrix3D R1, R2, R3;
 
-            Matrix3D M = new Matrix3D();
-
             X = new Vector3D(1.0, 0.0, 0.0);
             Y = new Vector3D(0.0, 1.0, 0.0);
             Z = new Vector3D(0.0, 0.0, 1.0);
@@ -133,7 +131,7 @@ namespace BraveNia
             R2 = new Matrix3D(Pitch, R1 * X);
             R3 = new Matrix3D(Roll, R2 * R1 * Y);
 
-            M = R3 * R2 * R1;
+            Matrix3D M = R3 * R2 * R1;
             // The rows of the temporary M are adopted directly; M itself is not used afterwards.
             mRow[0] = M[0];
             mRow[1] = M[1];
@@ -215,8 +213,7 @@ namespace BraveNia
                 // it from this matrix leaves a pure phi rotation, and phi is read from its first
                 // row.
                 Matrix3D M = new Matrix3D(ThetaInRad, PsiInRad, PhiInRad);
-                Matrix3D M2 = new Matrix3D();
-                M2 = this * M.Transposee();
+                Matrix3D M2 = this * M.Transposee();
 
                 x = M2[0, 0];
                 y = M2[0, 1];
@@ -328,9 +325,9 @@ namespace BraveNia
                 return false;
             }
 
-            // If parameter cannot be cast to objects return false.
+            // If parameter cannot be cast to Matrix3D return false.
             Matrix3D m = obj as Matrix3D; 
-            if ((object)m == null)
+            if (m == null)
             {
                 return false;
             }
@@ -341,7 +338,7 @@ namespace BraveNia
         public bool Equals(Matrix3D m)
         {
             // If parameter is null return false:
-            if ((object)m == null)
+            if (m == null)
             {
                 return false;
             }

@@ -282,7 +282,7 @@ namespace BraveNia
 
             // If parameter cannot be cast to Vector3D return false.
             Vector3D p = obj as Vector3D;
-            if ((object)p == null)
+            if (p == null)
             {
                 return false;
             }
@@ -293,7 +293,7 @@ namespace BraveNia
         public bool Equals(Vector3D p)
         {
             // If parameter is null return false:
-            if ((object)p == null)
+            if (p == null)
             {
                 return false;
             }
